@@ -511,6 +511,13 @@ public partial class BytecodeInterpreter
         private int secondary;
         private byte tag;
 
+        public Instruction(byte tag, int primary, int secondary)
+        {
+            this.tag = tag;
+            this.primary = primary;
+            this.secondary = secondary;
+        }
+
         public byte GetTag()
         {
             return tag;
