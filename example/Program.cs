@@ -7,7 +7,7 @@ public partial class BytecodeInterpreter
     {
         LongValue unsignedRight = new LongValue(1L << 32);
         unsignedRight.SetLevel(32);
-        IValue product = LongValue.Add(new LongValue(1L << 32), unsignedRight);
+        IValue product = LongValue.Multiply(new LongValue(1L << 32), unsignedRight);
         Console.WriteLine("2^32 * 2^32 unsigned: low " + product.AsUInt64() + ", level " + product.GetLevel());
 
         IValue flags = LongValue.Compare(new LongValue(-1), new LongValue(1));

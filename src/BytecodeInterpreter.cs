@@ -133,7 +133,7 @@ public partial class BytecodeInterpreter
         /// This computes the full 128-bit product of the operands and keeps its low 64 bits. Level
         /// 16 marks unsigned overflow and level 1 marks signed overflow.
         /// </summary>
-        public static IValue Add(IValue left, IValue right)
+        public static IValue Multiply(IValue left, IValue right)
         {
             if ((right.GetLevel() & UnsignedFlag) != 0)
             {

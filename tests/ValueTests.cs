@@ -30,7 +30,7 @@ public partial class BytecodeInterpreter
             Assert.Equal(2, LongValue.Compare(new LongValue(5), new LongValue(5)).AsInt32());
             Assert.Equal(4, LongValue.Compare(new LongValue(-1), new LongValue(1)).AsInt32());
             Assert.Equal(0, LongValue.Compare(new LongValue(6), new LongValue(5)).AsInt32());
-            IValue product = LongValue.Add(new LongValue(-6), new LongValue(7));
+            IValue product = LongValue.Multiply(new LongValue(-6), new LongValue(7));
             Assert.Equal(-42L, product.AsInt64());
             Assert.Equal(0, product.GetLevel());
             Assert.Equal(-3L, LongValue.Divide(new LongValue(-7), new LongValue(2)).AsInt64());
@@ -44,7 +44,7 @@ public partial class BytecodeInterpreter
             Assert.Equal(0, LongValue.Compare(new LongValue(-1), Unsigned(1)).AsInt32());
             Assert.Equal(4, LongValue.Compare(Unsigned(-1), new LongValue(1)).AsInt32());
             Assert.Equal(0x7FFFFFFFFFFFFFFCL, LongValue.Divide(new LongValue(-8), Unsigned(2)).AsInt64());
-            IValue product = LongValue.Add(new LongValue(-1), Unsigned(2));
+            IValue product = LongValue.Multiply(new LongValue(-1), Unsigned(2));
             Assert.Equal(-2L, product.AsInt64());
             Assert.Equal(16, product.GetLevel());
         }
@@ -52,13 +52,13 @@ public partial class BytecodeInterpreter
         [Fact]
         public void ProductOverflowLevels()
         {
-            IValue unsignedProduct = LongValue.Add(new LongValue(1L << 32), Unsigned(1L << 32));
+            IValue unsignedProduct = LongValue.Multiply(new LongValue(1L << 32), Unsigned(1L << 32));
             Assert.Equal(0L, unsignedProduct.AsInt64());
             Assert.Equal(16, unsignedProduct.GetLevel());
-            IValue signedProduct = LongValue.Add(new LongValue(long.MaxValue), new LongValue(2));
+            IValue signedProduct = LongValue.Multiply(new LongValue(long.MaxValue), new LongValue(2));
             Assert.Equal(-2L, signedProduct.AsInt64());
             Assert.Equal(1, signedProduct.GetLevel());
-            IValue minusOne = LongValue.Add(new LongValue(-1), new LongValue(1));
+            IValue minusOne = LongValue.Multiply(new LongValue(-1), new LongValue(1));
             Assert.Equal(-1L, minusOne.AsInt64());
             Assert.Equal(0, minusOne.GetLevel());
         }
