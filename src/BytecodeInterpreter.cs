@@ -104,7 +104,7 @@ public partial class BytecodeInterpreter
         {
             if (UIntPtr.Size == 4)
             {
-                return new UIntPtr((ulong)(uint)D0BD3199);
+                return new UIntPtr((uint)D0BD3199);
             }
             return new UIntPtr((ulong)D0BD3199);
         }
@@ -306,7 +306,7 @@ public partial class BytecodeInterpreter
             switch (Type.GetTypeCode(valueType))
             {
                 case TypeCode.Char:
-                    return (char)(ushort)Marshal.ReadInt16(address);
+                    return (char)Marshal.ReadInt16(address);
                 case TypeCode.SByte:
                     return (sbyte)Marshal.ReadByte(address);
                 case TypeCode.Byte:
