@@ -8,7 +8,7 @@ public partial class BytecodeInterpreter
     private sealed partial class LongValue : ValueBase
     {
         /// <summary>
-        /// Bit 32 of an operand's level selects unsigned mode. The operations test it on the
+        /// The flag 32 in an operand's level selects unsigned mode. The operations test it on the
         /// right-hand operand, shift count or divisor, never on the left one.
         /// </summary>
         private const int UnsignedFlag = 32;
