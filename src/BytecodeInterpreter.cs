@@ -233,12 +233,12 @@ public partial class BytecodeInterpreter
         }
     }
 
+    /// <summary>
+    /// Every accessor reads unmanaged memory at address on each call. Nothing is cached, so
+    /// later writes to that memory show through.
+    /// </summary>
     private sealed partial class PointerValue : FlaggedNode
     {
-        /// <summary>
-        /// Every accessor reads unmanaged memory at address on each call. Nothing is cached, so
-        /// later writes to that memory show through.
-        /// </summary>
         private Type valueType;
         private IntPtr address;
 
@@ -534,12 +534,12 @@ public partial class BytecodeInterpreter
         }
     }
 
+    /// <summary>
+    /// Every read that returns the wrapped value is followed by a full fence. Later memory
+    /// operations on this thread therefore cannot be reordered ahead of that read.
+    /// </summary>
     private sealed partial class SynchronizedValue : ValueBase
     {
-        /// <summary>
-        /// Every read that returns the wrapped value is followed by a full fence. Later memory
-        /// operations on this thread therefore cannot be reordered ahead of that read.
-        /// </summary>
         private IValue inner;
 
         public override object GetField(FieldInfo field)
